@@ -673,9 +673,9 @@ namespace ElveTo
             }
 
 
-            // Frame: 0x12, its complement 0xED, 16 firmware bytes from offset j, then 0xFF XORed
-            // with those 16 bytes. Sixteen identical bytes cancel out, so they give a check byte
-            // of 0xFF.
+            // Frame: 0x12, its complement 0xED, 16 firmware bytes from offset j (0xFF, erased flash,
+            // past the end of the file), then 0xFF XORed with those 16 bytes. Sixteen identical
+            // bytes cancel out, so they give a check byte of 0xFF.
             for (int j = 0; j < firmWareSize; j += 16)   // Send next paket
             {
                 int i1;
@@ -689,7 +689,7 @@ namespace ElveTo
                     byteArray[18] = 0xff;
                     for (i1 = 2; i1 < 18; i1++)
                     {
-                        byteArray[i1] = firmwareStore[j + (i1 - 2)];
+                        byteArray[i1] = (j + (i1 - 2) < firmWareSize) ? firmwareStore[j + (i1 - 2)] : (byte)0xFF;
                         byteArray[18] = Convert.ToByte((byteArray[18] ^ byteArray[i1]));
                     }
                     serialPort1.Write(byteArray, 0, 19);
