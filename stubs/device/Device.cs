@@ -53,7 +53,6 @@ static class Device
         tcgetattr(slave, termios);
         cfmakeraw(termios);
         tcsetattr(slave, 0, termios);
-        File.Delete(Link);
         File.CreateSymbolicLink(Link, port);
         new Thread(() => { Console.In.ReadToEnd(); File.Delete(Link); Environment.Exit(0); }) { IsBackground = true }.Start();
 
