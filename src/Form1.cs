@@ -65,6 +65,7 @@ namespace ElveTo
         private const byte USB_FLASH_ERR = (0x7E);
         private const byte USB_CRC_OK = (0x21);
         private const byte USB_CRC_ERR = (0x22);
+        private const int REPLY_TIMEOUT = 10000;
 
         /// <summary>
         /// Shared by outgoing frames and incoming replies; the largest frame sent is 19 bytes, and
@@ -101,6 +102,17 @@ namespace ElveTo
             catch
             {
             }
+        }
+
+        /// <summary>
+        /// Waits for the first byte of a reply. A device that stays silent for REPLY_TIMEOUT ms
+        /// ends the update with a TimeoutException, which uploadFirmwareBtn_Click reports.
+        /// </summary>
+        private void waitForReply()
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(REPLY_TIMEOUT);
+            while (serialPort1.BytesToRead < 1)
+                if (DateTime.Now > end) throw new TimeoutException();
         }
 
         /// <summary>
@@ -190,6 +202,14 @@ namespace ElveTo
                                 lblRestarted.Text = "AdvancedRx ready for firmware";
                                 hardwareTypeDetected = 1;  
                             } 
+                            if (byteArray[2] == (byte)53)
+                            {
+                                comPortFound = 1;
+                                autoSearchForCom = 0;
+                                SerialOutBox.Text = "NanoRx UFL connected \n";
+                                lblRestarted.Text = "NanoRx UFL ready for firmware";
+                                hardwareTypeDetected = 1;
+                            }
                             if (byteArray[2] == (byte)54)
                             {
                                 comPortFound = 1;
@@ -435,7 +455,7 @@ namespace ElveTo
         /// answers, and the size frame until the device acks it. Each 16-byte packet is repeated
         /// until it is reported correct. A reboot command follows, then the port is closed and
         /// automatic reconnecting stops. Every step waits until at least one reply byte has
-        /// arrived.
+        /// arrived, and gives up after REPLY_TIMEOUT ms of silence.
         /// </summary>
         private void uploadFirmware()
         {
@@ -462,7 +482,7 @@ namespace ElveTo
                     serialPort1.Write(byteArray, 0, 2);
 
                     bufferClear();
-                    while (serialPort1.BytesToRead < 1) ;
+                    waitForReply();
                     readSerialString();
                     if (VerifyCrc())
                     {
@@ -636,7 +656,7 @@ namespace ElveTo
                 serialPort1.Write(byteArray, 0, 7);
 
                 bufferClear();
-                while (serialPort1.BytesToRead < 1) ;
+                waitForReply();
                 readSerialString();
                 if (VerifyCrc())
                 {
@@ -695,7 +715,7 @@ namespace ElveTo
                     serialPort1.Write(byteArray, 0, 19);
 
                     bufferClear();
-                    while (serialPort1.BytesToRead < 1) ;
+                    waitForReply();
                     readSerialString();
                     if (VerifyCrc())
                     {
@@ -746,7 +766,7 @@ namespace ElveTo
             serialPort1.Write(byteArray, 0, 2);
              
             bufferClear();
-            while (serialPort1.BytesToRead < 1) ;
+            waitForReply();
             readSerialString(); 
             if (VerifyCrc())
             {
@@ -783,7 +803,15 @@ namespace ElveTo
             if (serialPort1.IsOpen == true && firmwareFileLoaded == 1)
             {
                 {
-                    uploadFirmware();
+                    try
+                    {
+                        uploadFirmware();
+                    }
+                    catch (TimeoutException)
+                    {
+                        SerialOutBox.Text += "No answer from the hardware, please restart the update\n";
+                        MessageBox.Show("No answer from the hardware,\nplease restart the update");
+                    }
                     // Read by backgroundWorker1_DoWork, which uploads and then clears it.
                     uploadNewFirmwareFlag = 1; 
                 }
@@ -802,7 +830,7 @@ namespace ElveTo
                 // The extension keeps its dot, e.g. "fw.V3Tx" gives ".V3Tx". The comparison below
                 // is case-sensitive.
                 int i1 = FilePath.LastIndexOf(".");  
-                string newFilePath = FilePath.Remove(0, i1);
+                string newFilePath = i1 < 0 ? "" : FilePath.Remove(0, i1);
                 infoLbl.Text = "File selected: " + FilePath;
                 if (newFilePath == ".MicroRx")
                 {

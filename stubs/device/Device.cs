@@ -1,11 +1,13 @@
 // Stand-in for the radio receiver or transmitter, which these machines lack. It opens a
 // pseudo-terminal, links its port at /dev/ttyUSB0 and plays the device's side of the serial
-// protocol that src/Form1.cs speaks. Usage: Device ID OUTFILE [--normal] [--garble]
+// protocol that src/Form1.cs speaks. Usage: Device ID OUTFILE [--normal] [--garble] [--silent]
 //   ID        the model ID that the bootloader answers the handshake with, e.g. 52
 //   OUTFILE   where the reboot command writes the firmware that was received
 //   --normal  start in the normal firmware: only the line "$BOOT" is answered, with "BOOT",
 //             and the bootloader takes over from then on
 //   --garble  garble the first packet received once, as line noise would, so it is rejected
+//   --silent  answer the first handshake, the search's, at once, and the next one, the
+//             upload's, only after 30 s of silence
 // It stops, and removes the link, when its standard input closes.
 using System;
 using System.Collections.Generic;
@@ -41,6 +43,7 @@ static class Device
         string outFile = args[1];
         bool normal = args.Contains("--normal");
         bool garble = args.Contains("--garble");
+        bool silent = args.Contains("--silent"), shaken = false;
 
         master = posix_openpt(O_RDWR | O_NOCTTY);
         if (master < 0 || grantpt(master) != 0 || unlockpt(master) != 0)
@@ -76,6 +79,8 @@ static class Device
             switch (code)
             {
                 case 0x90:
+                    if (silent && shaken) { Thread.Sleep(30000); silent = false; }
+                    shaken = true;
                     Reply(0x90, 0x6F, id);
                     break;
                 case 0x10:

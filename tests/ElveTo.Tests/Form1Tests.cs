@@ -39,13 +39,15 @@ namespace ElveTo.Tests
 
         private bool Shows(string control, string text) => Bench.WaitFor(() => Bench.Text(form, control).Contains(text));
 
-        [Fact]
-        public void DetectNamesTheModel()
+        [Theory]
+        [InlineData("52", "AdvancedRx")]
+        [InlineData("53", "NanoRx UFL")]
+        public void DetectNamesTheModel(string id, string model)
         {
-            using (new Device("52", Received))
+            using (new Device(id, Received))
             {
-                Assert.True(Shows("SerialOutBox", "AdvancedRx connected"));
-                Assert.Equal("AdvancedRx ready for firmware", Bench.Text(form, "lblRestarted"));
+                Assert.True(Shows("SerialOutBox", model + " connected"));
+                Assert.Equal(model + " ready for firmware", Bench.Text(form, "lblRestarted"));
             }
         }
 
@@ -75,6 +77,8 @@ namespace ElveTo.Tests
             Assert.Contains("Firmware file loaded\nSize: 300 bytes", Bench.Text(form, "SerialOutBox"));
             Assert.Equal("V3Tx firmware selected", Bench.Text(form, "lblFirmwareVersion"));
             Assert.Equal("File selected: " + path, Bench.Text(form, "infoLbl"));
+            Bench.Select(form, Firmware("firmware", 200));
+            Assert.Contains("Firmware file loaded\nSize: 200 bytes", Bench.Text(form, "SerialOutBox"));
         }
 
         [Fact]
@@ -105,6 +109,17 @@ namespace ElveTo.Tests
                 ((Button)form.Controls["uploadFirmwareBtn"]).PerformClick();
                 Assert.Contains("Crc error, resending...", Bench.Text(form, "SerialOutBox"));
                 Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(Received));
+            }
+        }
+
+        [Fact]
+        public void UploadEndsWhenTheDeviceFallsSilent()
+        {
+            using (new Device("52", Received, "--silent"))
+            {
+                Assert.True(Shows("lblRestarted", "AdvancedRx ready for firmware"));
+                Bench.Select(form, Firmware("fw.MicroRx", 100));
+                Assert.Contains("No answer from the hardware,\nplease restart the update", Bench.UploadToMessageBox(form));
             }
         }
     }
