@@ -174,7 +174,7 @@ namespace ElveTo
                     // A valid reply is 0x90, its complement, then the model ID in byte 2.
                     if (VerifyCrc())
                     {
-                        if (byteArray[0] == (byte)0x90)
+                        if (byteArray[0] == USB_TRANSFER_SHAKE)
                         {
                             // Each known ID ends the search and leaves serialPort1 open on this
                             // port for the upload.
