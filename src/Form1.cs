@@ -178,7 +178,7 @@ namespace ElveTo
                         {
                             // Each known ID ends the search and leaves serialPort1 open on this
                             // port for the upload.
-                            if (byteArray[2] == (byte)50)
+                            if (byteArray[2] == 50)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0; 
@@ -186,7 +186,7 @@ namespace ElveTo
                                 lblRestarted.Text = "MicroRx ready for firmware";
                                 hardwareTypeDetected = 1;  
                             }
-                            if (byteArray[2] == (byte)51)
+                            if (byteArray[2] == 51)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0; 
@@ -194,7 +194,7 @@ namespace ElveTo
                                 lblRestarted.Text = "CopterRx ready for firmware";
                                 hardwareTypeDetected = 1;  
                             }
-                            if (byteArray[2] == (byte)52)
+                            if (byteArray[2] == 52)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -202,7 +202,7 @@ namespace ElveTo
                                 lblRestarted.Text = "AdvancedRx ready for firmware";
                                 hardwareTypeDetected = 1;  
                             } 
-                            if (byteArray[2] == (byte)53)
+                            if (byteArray[2] == 53)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -210,7 +210,7 @@ namespace ElveTo
                                 lblRestarted.Text = "NanoRx UFL ready for firmware";
                                 hardwareTypeDetected = 1;
                             }
-                            if (byteArray[2] == (byte)54)
+                            if (byteArray[2] == 54)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0; 
@@ -218,7 +218,7 @@ namespace ElveTo
                                 lblRestarted.Text = "NanoRx ready for firmware";
                                 hardwareTypeDetected = 1;  
                             }
-                            if (byteArray[2] == (byte)55)
+                            if (byteArray[2] == 55)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0; 
@@ -226,7 +226,7 @@ namespace ElveTo
                                 lblRestarted.Text = "MicroRx 2.0 ready for firmware";
                                 hardwareTypeDetected = 1;
                             }
-                            if (byteArray[2] == (byte)56)
+                            if (byteArray[2] == 56)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -234,7 +234,7 @@ namespace ElveTo
                                 lblRestarted.Text = "MicroRx 2.0 ready for firmware";
                                 hardwareTypeDetected = 1;
                             }
-                            if (byteArray[2] == (byte)57)
+                            if (byteArray[2] == 57)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -242,7 +242,7 @@ namespace ElveTo
                                 lblRestarted.Text = "MicroRx HP, 900 MHz ready for firmware";
                                 hardwareTypeDetected = 1;
                             }
-                            if (byteArray[2] == (byte)58)
+                            if (byteArray[2] == 58)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -250,7 +250,7 @@ namespace ElveTo
                                 lblRestarted.Text = "MicroRx HP, 433 MHz ready for firmware";
                                 hardwareTypeDetected = 1;
                             }
-                            if (byteArray[2] == (byte)59)
+                            if (byteArray[2] == 59)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -258,7 +258,7 @@ namespace ElveTo
                                 lblRestarted.Text = "MicroRx 900 MHz ready for firmware";
                                 hardwareTypeDetected = 1;
                             }
-                            if (byteArray[2] == (byte)60)
+                            if (byteArray[2] == 60)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -266,7 +266,7 @@ namespace ElveTo
                                 lblRestarted.Text = "MicroRx HP, 433 MHz ready for firmware";
                                 hardwareTypeDetected = 1;
                             }
-                            if (byteArray[2] == (byte)65)
+                            if (byteArray[2] == 65)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -274,7 +274,7 @@ namespace ElveTo
                                 lblRestarted.Text = "V3 TX ready for firmware";
                                 hardwareTypeDetected = 2;
                             }
-                            if (byteArray[2] == (byte)72)
+                            if (byteArray[2] == 72)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -282,7 +282,7 @@ namespace ElveTo
                                 lblRestarted.Text = "V3 Slim TX ready for firmware";
                                 hardwareTypeDetected = 3;
                             }
-                            if (byteArray[2] == (byte)73)
+                            if (byteArray[2] == 73)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -290,7 +290,7 @@ namespace ElveTo
                                 lblRestarted.Text = "V3 Slim TX ready for firmware";
                                 hardwareTypeDetected = 3;
                             }
-                            if (byteArray[2] == (byte)74)
+                            if (byteArray[2] == 74)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -298,7 +298,7 @@ namespace ElveTo
                                 lblRestarted.Text = "V3 Slim TX ready for firmware";
                                 hardwareTypeDetected = 3;
                             }
-                            if (byteArray[2] == (byte)75)
+                            if (byteArray[2] == 75)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -306,7 +306,7 @@ namespace ElveTo
                                 lblRestarted.Text = "V3 Slim TX ready for firmware";
                                 hardwareTypeDetected = 3;
                             }
-                            if (byteArray[2] == (byte)76)
+                            if (byteArray[2] == 76)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -314,7 +314,7 @@ namespace ElveTo
                                 lblRestarted.Text = "V3 Slim TX ready for firmware";
                                 hardwareTypeDetected = 3;
                             }
-                            if (byteArray[2] == (byte)77)
+                            if (byteArray[2] == 77)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -322,7 +322,7 @@ namespace ElveTo
                                 lblRestarted.Text = "V3 Slim TX ready for firmware";
                                 hardwareTypeDetected = 3;
                             }
-                            if (byteArray[2] == (byte)78)
+                            if (byteArray[2] == 78)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -332,7 +332,7 @@ namespace ElveTo
                             }
 
                             // Two IDs share one model label here.
-                            if (byteArray[2] == (byte)82 || byteArray[2] == (byte)83)
+                            if (byteArray[2] == 82 || byteArray[2] == 83)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -341,7 +341,7 @@ namespace ElveTo
                                 hardwareTypeDetected = 3;
                             }
 
-                            if (byteArray[2] == (byte)93)
+                            if (byteArray[2] == 93)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -349,7 +349,7 @@ namespace ElveTo
                                 lblRestarted.Text = "Adv. RX ready for fimrware update";
                                 hardwareTypeDetected = 3;
                             }
-                            if (byteArray[2] == (byte)94)
+                            if (byteArray[2] == 94)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -357,7 +357,7 @@ namespace ElveTo
                                 lblRestarted.Text = "Adv. RX ready for fimrware update";
                                 hardwareTypeDetected = 3;
                             }
-                            if (byteArray[2] == (byte)100)
+                            if (byteArray[2] == 100)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -365,7 +365,7 @@ namespace ElveTo
                                 lblRestarted.Text = "DalteNo Pro TX ready for fimrware update";
                                 hardwareTypeDetected = 3;
                             }
-                            if (byteArray[2] == (byte)110)
+                            if (byteArray[2] == 110)
                             {
                                 comPortFound = 1;
                                 autoSearchForCom = 0;
@@ -375,7 +375,7 @@ namespace ElveTo
                             }
                         }
                     }
-                    else if (byteArray[0] == (byte)0x42 && byteArray[1] == (byte)0x4f && byteArray[2] == (byte)0x4f && byteArray[3] == (byte)0x54)
+                    else if (byteArray[0] == 0x42 && byteArray[1] == 0x4f && byteArray[2] == 0x4f && byteArray[3] == 0x54)
                     {
                         // This reply fails the complement check. Searching stays on, so later
                         // ticks can still read the handshake reply from this port.
@@ -491,122 +491,122 @@ namespace ElveTo
                             case USB_TRANSFER_SHAKE:
                                 // Accepted IDs here are 50 to 60, 65, 72 to 78, 82, 83, 93, 94,
                                 // 100 and 110.
-                                if (byteArray[2] == (byte)50)
+                                if (byteArray[2] == 50)
                                 {
                                     SerialOutBox.Text += "MicroRx responding - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)51)
+                                else if (byteArray[2] == 51)
                                 {
                                     SerialOutBox.Text += "CopterRx responding - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)52)
+                                else if (byteArray[2] == 52)
                                 {
                                     SerialOutBox.Text += "AdvancedRX responding - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)53)
+                                else if (byteArray[2] == 53)
                                 {
                                     SerialOutBox.Text += "NanoRx UFL responding - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)54)
+                                else if (byteArray[2] == 54)
                                 {
                                     SerialOutBox.Text += "NanoRx MMCX responding - correct ID\n";
                                     loop = 1;
                                 } 
-                                else if (byteArray[2] == (byte)55)
+                                else if (byteArray[2] == 55)
                                 {
                                     SerialOutBox.Text += "DalteNo MicroRx - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)56)
+                                else if (byteArray[2] == 56)
                                 {
                                     SerialOutBox.Text += "DalteNo MicroRx - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)57)
+                                else if (byteArray[2] == 57)
                                 {
                                     SerialOutBox.Text += "DalteNo MicroRx HP - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)58)
+                                else if (byteArray[2] == 58)
                                 {
                                     SerialOutBox.Text += "DalteNo MicroRx HP - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)59)
+                                else if (byteArray[2] == 59)
                                 {
                                     SerialOutBox.Text += "DalteNo MicroRx - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)60)
+                                else if (byteArray[2] == 60)
                                 {
                                     SerialOutBox.Text += "DalteNo MicroRx - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)65)
+                                else if (byteArray[2] == 65)
                                 {
                                     SerialOutBox.Text += "V3 TX responding - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)72)
+                                else if (byteArray[2] == 72)
                                 {
                                     SerialOutBox.Text += "DalteNo V3 Slim Basic - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)73)
+                                else if (byteArray[2] == 73)
                                 {
                                     SerialOutBox.Text += "DalteNo V3 Slim Advanced - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)74)
+                                else if (byteArray[2] == 74)
                                 {
                                     SerialOutBox.Text += "DalteNo V3 Slim Advanced - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)75)
+                                else if (byteArray[2] == 75)
                                 {
                                     SerialOutBox.Text += "DalteNo V3 Slim Advanced - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)76)
+                                else if (byteArray[2] == 76)
                                 {
                                     SerialOutBox.Text += "DalteNo V3 Slim Advanced - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)77)
+                                else if (byteArray[2] == 77)
                                 {
                                     SerialOutBox.Text += "DalteNo V3 Slim Advanced - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)78)
+                                else if (byteArray[2] == 78)
                                 {
                                     SerialOutBox.Text += "DalteNo V3 Slim Advanced - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)93)
+                                else if (byteArray[2] == 93)
                                 {
                                     SerialOutBox.Text += "DalteNo V3 12 ch RX - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)94)
+                                else if (byteArray[2] == 94)
                                 {
                                     SerialOutBox.Text += "DalteNo V3 12 ch RX - correct ID\n";
                                     loop = 1;
                                 }
-                                else if ((byteArray[2]) == (byte)82 || (byteArray[2] == (byte)83))
+                                else if (byteArray[2] == 82 || byteArray[2] == 83)
                                 {
                                     SerialOutBox.Text += "DalteNo OSD responding - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)100)
+                                else if (byteArray[2] == 100)
                                 {
                                     SerialOutBox.Text += "DalteNo Pro TX - correct ID\n";
                                     loop = 1;
                                 }
-                                else if (byteArray[2] == (byte)110)
+                                else if (byteArray[2] == 110)
                                 {
                                     SerialOutBox.Text += "DalteNo Pro RX - correct ID\n";
                                     loop = 1;
