@@ -468,7 +468,7 @@ namespace ElveTo
             // belongs to this handshake.
             while(serialPort1.BytesToRead > 0)  
             {
-                byte RxByte = (byte)serialPort1.ReadByte();
+                serialPort1.ReadByte();
             }
 
             loop = 0;
