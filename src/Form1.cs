@@ -754,9 +754,9 @@ namespace ElveTo
 
                     // The percentage comes from the packet's start offset, e.g. j = 32000 of 64000
                     // gives 50. The bar only moves forward, and retries update the label again.
-                    int ii = Convert.ToInt32((((double)j / (double)firmwareStore.Length) * 100));
+                    int percent = Convert.ToInt32((((double)j / (double)firmwareStore.Length) * 100));
                     lblRestarted.Text = "Transfered: " + Convert.ToString(j + 16) + " / " + Convert.ToString(firmwareStore.Length); 
-                    if (progressBar.Value < ii) progressBar.Value = ii;
+                    if (progressBar.Value < percent) progressBar.Value = percent;
                 } 
             }
 
@@ -830,14 +830,14 @@ namespace ElveTo
                 // The extension keeps its dot, e.g. "fw.V3Tx" gives ".V3Tx". The comparison below
                 // is case-sensitive.
                 int i1 = FilePath.LastIndexOf(".");  
-                string newFilePath = i1 < 0 ? "" : FilePath.Remove(0, i1);
+                string fileExtension = i1 < 0 ? "" : FilePath.Remove(0, i1);
                 infoLbl.Text = "File selected: " + FilePath;
-                if (newFilePath == ".MicroRx")
+                if (fileExtension == ".MicroRx")
                 {
                     lblFirmwareVersion.Text = "MicroRx firmware selected";
                     firmwareSelected = 1;
                 }
-                else if (newFilePath == ".V3Tx")
+                else if (fileExtension == ".V3Tx")
                 {
                     lblFirmwareVersion.Text = "V3Tx firmware selected";
                     firmwareSelected = 2;
